@@ -42,7 +42,14 @@ namespace VoiceChannelBot
 
         public async Task RunBotAsync()
         {
-            _client = new DiscordSocketClient();
+            // DISCORD_API_URL and DISCORD_GATEWAY_URL point the client at another server; unset, it talks to Discord.
+            string apiUrl = Environment.GetEnvironmentVariable("DISCORD_API_URL");
+            _client = new DiscordSocketClient(new DiscordSocketConfig
+            {
+                GatewayIntents = GatewayIntents.AllUnprivileged | GatewayIntents.MessageContent,
+                GatewayHost = Environment.GetEnvironmentVariable("DISCORD_GATEWAY_URL"),
+                RestClientProvider = url => Discord.Net.Rest.DefaultRestClientProvider.Instance(apiUrl ?? url)
+            });
             _commands = new CommandService();
 
             _services = new ServiceCollection()
@@ -58,9 +65,9 @@ namespace VoiceChannelBot
             String botToken = "";
             Console.WriteLine("Загрузка конфига...");
             // When no config file exists, a default one is written with placeholder values.
-            if (File.Exists(Directory.GetCurrentDirectory() + "\\config.json"))
+            if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "config.json")))
             {
-                serialized = File.ReadAllText(Directory.GetCurrentDirectory() + "\\config.json");
+                serialized = File.ReadAllText(Path.Combine(Directory.GetCurrentDirectory(), "config.json"));
                 json = JObject.Parse(serialized);
                 botToken = json.token;
                 commandPrefix = json.commandPrefix;
@@ -78,14 +85,14 @@ namespace VoiceChannelBot
                     
                 };
                 json = JsonConvert.SerializeObject(config, Formatting.Indented);
-                File.WriteAllText(Directory.GetCurrentDirectory() + "\\config.json", json);
+                File.WriteAllText(Path.Combine(Directory.GetCurrentDirectory(), "config.json"), json);
                 Console.WriteLine("Конфиг загружен...");
             }
 
             _client.Log += Log;
 
             // The allowed-rooms file must exist, with one room id per line.
-            voiceChannelsIds = File.ReadAllLines(Directory.GetCurrentDirectory() + "\\voiceChannelsIds.txt").ToList();
+            voiceChannelsIds = File.ReadAllLines(Path.Combine(Directory.GetCurrentDirectory(), "voiceChannelsIds.txt")).ToList();
             distributorVoiceChannelId = json.distributorVoiceChannelId;
             requestTextChannelId = json.requestTextChannelId;
             await RegisterCommandsAsync();
@@ -159,14 +166,14 @@ namespace VoiceChannelBot
             }
 
             // Requests are refused while a limited room still has free places.
-            if (channel.Users.Count < channel.UserLimit && channel.UserLimit.HasValue)
+            if (channel.ConnectedUsers.Count < channel.UserLimit && channel.UserLimit.HasValue)
             {
                 await Context.Channel.SendMessageAsync("В голосовом канале есть места");
                 return;
             }
 
             List<string> userIds = new List<string>();
-            foreach (SocketGuildUser u in channel.Users)
+            foreach (SocketGuildUser u in channel.ConnectedUsers)
             {
                 userIds.Add(u.Id.ToString());
             }
@@ -176,7 +183,7 @@ namespace VoiceChannelBot
             requests.Add(new requestt(Context.User.Id.ToString(), Context.User.Mention, channel.Id.ToString(), channel.UserLimit.ToString(), 0, new List<string>(), userIds));
 
 
-            foreach (SocketGuildUser u in channel.Users)
+            foreach (SocketGuildUser u in channel.ConnectedUsers)
             {
                 // Each current member gets a direct message telling them how to accept.
                 await u.SendMessageAsync(Context.User.Username + " подал запрос на подключение в ваш канал. Чтобы принять, напишите !acpt " + Context.User.Mention + " в канал запросы");
@@ -204,7 +211,7 @@ namespace VoiceChannelBot
             }
             if (string.IsNullOrEmpty(mention))
             {
-                await Context.Channel.SendMessageAsync("Используйте " + Program.commandPrefix + "acpt <@mention>");
+                await Context.Channel.SendMessageAsync("Используйте " + Program.commandPrefix + "rej <@mention>");
                 return;
             }
 
@@ -316,7 +323,7 @@ namespace VoiceChannelBot
                                     // distributor room. Either way the request is then dropped.
                                     if (user.VoiceChannel != null && user.VoiceChannel.Id.ToString() == distributorVoiceChannelId)
                                     {
-                                        await user.ModifyAsync(x => x.Channel = (IVoiceChannel)channel);
+                                        await user.ModifyAsync(x => x.Channel = new Optional<IVoiceChannel>(channel));
                                     }
                                     // Same rule as in rej: remove the entry, then break before the
                                     // enumerator moves on.
