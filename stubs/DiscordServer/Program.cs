@@ -2,7 +2,6 @@
 // read from guild.json, to one bot. Each line on standard input is a member's action, and each thing
 // the bot does is printed as one line on standard output.
 using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging.Console;
