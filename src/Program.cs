@@ -165,8 +165,9 @@ namespace VoiceChannelBot
                 }
             }
 
-            // Requests are refused while a limited room still has free places.
-            if (channel.ConnectedUsers.Count < channel.UserLimit && channel.UserLimit.HasValue)
+            // Requests are refused while a room still has free places; a room with no user limit
+            // always has them.
+            if (channel.ConnectedUsers.Count < channel.UserLimit || !channel.UserLimit.HasValue)
             {
                 await Context.Channel.SendMessageAsync("В голосовом канале есть места");
                 return;

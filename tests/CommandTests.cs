@@ -2,8 +2,9 @@ namespace VoiceChannelBot.Tests
 {
     /// <summary>
     /// The stand-in's guild.json: alice (11) waits in Distributor (300); bob (12) and carol (13)
-    /// fill Room2 (301, limit 2); dave (14) sits in Room3 (302, limit 3); Closed (303) is not on
-    /// the bot's list; helper (2) is a bot; requests (200) is the request channel.
+    /// fill Room2 (301, limit 2); dave (14) sits in Room3 (302, limit 3); Lounge (304) has no
+    /// limit; Closed (303) is not on the bot's list; helper (2) is a bot; requests (200) is the
+    /// request channel.
     /// </summary>
     public class CommandTests
     {
@@ -42,6 +43,8 @@ namespace VoiceChannelBot.Tests
             session.Say("11 200 .req Closed");
             Assert.Equal("#requests В этот канал нельзя подать запрос!", session.Next());
             session.Say("11 200 .req Room3");
+            Assert.Equal("#requests В голосовом канале есть места", session.Next());
+            session.Say("11 200 .req Lounge");
             Assert.Equal("#requests В голосовом канале есть места", session.Next());
             AliceAsksForRoom2(session);
             session.Say("11 200 .req Room2");
