@@ -86,6 +86,7 @@ namespace VoiceChannelBot
                 };
                 json = JsonConvert.SerializeObject(config, Formatting.Indented);
                 File.WriteAllText(Path.Combine(Directory.GetCurrentDirectory(), "config.json"), json);
+                json = JObject.Parse(json);
                 Console.WriteLine("Конфиг загружен...");
             }
 
