@@ -301,9 +301,9 @@ namespace VoiceChannelBot
                                             break;
                                         }
                                     }
-                                    if (user.VoiceChannel == null)
+                                    if (user?.VoiceChannel == null)
                                     {
-                                        await Context.Channel.SendMessageAsync("Заявку " + user.Mention + " приняли, но он в этот момент находился не в голосовом канале Distributor!");
+                                        await Context.Channel.SendMessageAsync("Заявку " + requests[index].requestedUserMention + " приняли, но он в этот момент находился не в голосовом канале Distributor!");
                                     }
                                     else if (user.VoiceChannel.Id.ToString() != distributorVoiceChannelId)
                                     {
@@ -323,7 +323,7 @@ namespace VoiceChannelBot
                                     }
                                     // The move happens only if the requester is still in the
                                     // distributor room. Either way the request is then dropped.
-                                    if (user.VoiceChannel != null && user.VoiceChannel.Id.ToString() == distributorVoiceChannelId)
+                                    if (user?.VoiceChannel != null && user.VoiceChannel.Id.ToString() == distributorVoiceChannelId)
                                     {
                                         await user.ModifyAsync(x => x.Channel = new Optional<IVoiceChannel>(channel));
                                     }
