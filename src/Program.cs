@@ -188,7 +188,14 @@ namespace VoiceChannelBot
             foreach (SocketGuildUser u in channel.ConnectedUsers)
             {
                 // Each current member gets a direct message telling them how to accept.
-                await u.SendMessageAsync(Context.User.Username + " подал запрос на подключение в ваш канал. Чтобы принять, напишите !acpt " + Context.User.Mention + " в канал запросы");
+                try
+                {
+                    await u.SendMessageAsync(Context.User.Username + " подал запрос на подключение в ваш канал. Чтобы принять, напишите !acpt " + Context.User.Mention + " в канал запросы");
+                }
+                // A member who takes no direct messages is skipped; the notice below still reaches them.
+                catch (Discord.Net.HttpException e) when (e.DiscordCode == DiscordErrorCode.CannotSendMessageToUser)
+                {
+                }
             }
 
             foreach (SocketTextChannel s in _client.Guilds.FirstOrDefault().TextChannels)
