@@ -29,7 +29,8 @@ namespace VoiceChannelBot
         public static List<string> voiceChannelsIds = new List<string>();
         /// <summary>
         /// Pending join requests, shared by every command call. They live only in memory and are
-        /// lost when the process stops.
+        /// lost when the process stops. The commands run one at a time (RunMode.Sync), so no two
+        /// of them read and change the list at once.
         /// </summary>
         private static List<requestt> requests = new List<requestt>();
         private CommandService _commands;
@@ -104,7 +105,7 @@ namespace VoiceChannelBot
         }
 
 
-        [Command("req", RunMode = Discord.Commands.RunMode.Async)]
+        [Command("req", RunMode = Discord.Commands.RunMode.Sync)]
         public async Task request(string name = "")
         {
             if (Context.IsPrivate) return;
@@ -208,7 +209,7 @@ namespace VoiceChannelBot
 
         }
 
-        [Command("rej", RunMode = Discord.Commands.RunMode.Async)]
+        [Command("rej", RunMode = Discord.Commands.RunMode.Sync)]
         public async Task rej(string mention = "")
         {
             if (Context.IsPrivate) return;
@@ -257,7 +258,7 @@ namespace VoiceChannelBot
         }
 
 
-        [Command("acpt", RunMode = Discord.Commands.RunMode.Async)]
+        [Command("acpt", RunMode = Discord.Commands.RunMode.Sync)]
         public async Task acpt(string mention = "")
         {
             if (Context.IsPrivate) return;

@@ -61,9 +61,7 @@ namespace VoiceChannelBot.Tests
         }
 
         /// <summary>
-        /// One action on the stand-in's console, then a pause as between a person's actions: the
-        /// bot runs each command on a task of its own, so two votes landing at once could both
-        /// count as the last one.
+        /// One action on the stand-in's console, then a pause as between a person's actions.
         /// </summary>
         public void Say(string line)
         {
