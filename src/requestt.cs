@@ -21,18 +21,17 @@ namespace VoiceChannelBot
         public List<string> votedUsers;
 
         /// <summary>
-        /// Argument order differs from field order: s6 becomes votedUsers and s7 becomes
-        /// needVotesUsers.
+        /// Argument order differs from field order: votedUsers comes before needVotesUsers.
         /// </summary>
-        public requestt(string s1, string s2, string s3, string s4, int s5, List<string> s6, List<string> s7)
+        public requestt(string requestedUserId, string requestedUserMention, string requestedChannelId, string requestedChannelMaxUsers, int requestedChannelCurrentVotes, List<string> votedUsers, List<string> needVotesUsers)
         {
-            requestedUserId = s1;
-            requestedUserMention = s2;
-            requestedChannelId = s3;
-            requestedChannelMaxUsers = s4;
-            requestedChannelCurrentVotes = s5;
-            votedUsers = s6;
-            needVotesUsers = s7;
+            this.requestedUserId = requestedUserId;
+            this.requestedUserMention = requestedUserMention;
+            this.requestedChannelId = requestedChannelId;
+            this.requestedChannelMaxUsers = requestedChannelMaxUsers;
+            this.requestedChannelCurrentVotes = requestedChannelCurrentVotes;
+            this.votedUsers = votedUsers;
+            this.needVotesUsers = needVotesUsers;
         }
     }
 }
