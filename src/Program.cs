@@ -333,7 +333,7 @@ namespace VoiceChannelBot
                                     // distributor room. Either way the request is then dropped.
                                     if (user?.VoiceChannel != null && user.VoiceChannel.Id.ToString() == distributorVoiceChannelId)
                                     {
-                                        await user.ModifyAsync(x => x.Channel = new Optional<IVoiceChannel>(channel));
+                                        await user.ModifyAsync(x => x.Channel = channel);
                                     }
                                     // Same rule as in rej: remove the entry, then break before the
                                     // enumerator moves on.
